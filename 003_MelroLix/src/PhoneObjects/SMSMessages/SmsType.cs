@@ -1,0 +1,6 @@
+using System.Xml.Serialization;
+
+namespace MelroLix.PhoneObjects.SMSMessages
+{
+    public enum SmsType { Sent, Received }
+}

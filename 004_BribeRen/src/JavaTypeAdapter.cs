@@ -1,0 +1,19 @@
+using System;
+
+namespace BribeRen
+{
+    public class JavaTypeAdapter
+    {
+        /// <summary>
+        /// Dividing by 0.0001 turns milliseconds into 100 ns ticks through a double, e.g. 1500 ms
+        /// becomes 15,000,000 ticks.
+        /// </summary>
+        public static DateTime GetDateTime(long javaMilliseconds)
+        {
+            // Java Epoch is January 1st 1970
+            DateTime javaBaseDate = new DateTime(1970, 1, 1, 2, 0, 0);
+            // Add milliseconds to base time 
+            return new DateTime((long)(javaBaseDate.Ticks + javaMilliseconds / 0.0001));
+        }
+    }
+}
