@@ -144,7 +144,7 @@ namespace MelroLix
                                 }
                                 else
                                 {
-                                    c = new Conversation(s.Address);
+                                    c = new Conversation(s.Address, s.PersonId);
                                     c.Messages.Add(s);
                                     this.Conversations.Add(c);
                                 }

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Net;
 using System.Threading;
 using System.Collections.ObjectModel;
+using MelroLix.ProtocolMessages;
 using MelroLix.ProtocolMessages.IncomingMessages;
 using MelroLix.ProtocolMessages.OutgoingMessages;
 using System.Collections.Specialized;

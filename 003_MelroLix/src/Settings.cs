@@ -33,5 +33,16 @@ namespace MelroLix
         /// Minimum number of digits before to be considered a phone number
         /// </summary>
         public static int MinimumDigits = 5;
+
+        /// <summary>
+        /// The folder that holds this library's files for the current user
+        /// </summary>
+        public static readonly string SettingsDirectory = System.IO.Path.Combine(
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "SMSFromPC");
+
+        /// <summary>
+        /// The file of the paired devices' ids and passwords
+        /// </summary>
+        public static readonly string AuthenticationTableFile = System.IO.Path.Combine(SettingsDirectory, "AuthenticationTable.txt");
     }
 }

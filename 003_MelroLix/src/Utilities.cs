@@ -4,6 +4,8 @@ using System.Drawing.Imaging;
 using BribeRen;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Media;
 
 namespace MelroLix
 {
@@ -38,6 +40,24 @@ namespace MelroLix
 
             // If either is minDigits long or shorter, the cleaned strings must match exactly.
             return number1 == number2;
+        }
+
+        /// <summary>
+        /// Returns the first element of the given type below element in the visual tree, depth
+        /// first, or null. Templates are applied on the way, so a window not yet shown has its
+        /// template parts. WPF is loaded only when this is called.
+        /// </summary>
+        public static dynamic GetDescendantByType(DependencyObject element, Type type)
+        {
+            if (element == null) return null;
+            if (element.GetType() == type) return element;
+            if (element is FrameworkElement) ((FrameworkElement)element).ApplyTemplate();
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            {
+                object found = GetDescendantByType(VisualTreeHelper.GetChild(element, i), type);
+                if (found != null) return found;
+            }
+            return null;
         }
 
         public static bool IsNumeric(String str)

@@ -2,6 +2,29 @@ using BribeRen;
 
 namespace MelroLix.ProtocolMessages
 {
+    /// <summary>
+    /// One payload: the type byte first, then the content.
+    /// </summary>
+    public class ProtocolMessage
+    {
+        public byte[] Bytes { get; protected set; }
+
+        public MessageType Type
+        {
+            get { return (MessageType)Bytes[0]; }
+        }
+
+        public virtual int MessageContentStartOffset
+        {
+            get { return 1; }
+        }
+
+        public ProtocolMessage(byte[] bytes)
+        {
+            Bytes = bytes;
+        }
+    }
+
     public enum MessageType
     {
         /// <summary>

@@ -5,7 +5,7 @@ namespace MelroLix.ProtocolMessages.IncomingMessages
 {
     public class PeerRequest : ProtocolMessage
     {
-        private const string PEER_REQUEST_HEADER = "Lanvitro Studios SmsFromPC PeerRequest V1";
+        public const string PEER_REQUEST_HEADER = "Lanvitro Studios SmsFromPC PeerRequest V1";
 
         public string DeviceName
         {
@@ -22,11 +22,11 @@ namespace MelroLix.ProtocolMessages.IncomingMessages
         {
             get
             {
-                // The 4 added here skips the name's length prefix, and DeviceName.Length counts
-                // characters, so this holds only while the name is single-byte in UTF-8.
+                // The 4 added here skips the name's length prefix; the name is counted in UTF-8
+                // bytes, as it is declared.
                 return ByteConverter.GetBigEndianInt32(
                     this.Bytes,
-                    MessageContentStartOffset + PEER_REQUEST_HEADER.Length + DeviceName.Length + 4);
+                    MessageContentStartOffset + PEER_REQUEST_HEADER.Length + System.Text.Encoding.UTF8.GetByteCount(DeviceName) + 4);
             }
         }
 
