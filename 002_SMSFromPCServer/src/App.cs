@@ -614,12 +614,12 @@ namespace SMSFromPC_Server
             {
                 MelroLix.ProtocolMessages.IncomingMessages.PhoneObjectMessage pom = o.Parameter as MelroLix.ProtocolMessages.IncomingMessages.PhoneObjectMessage;
 
-                if (pom != null && pom.PhoneObjectType == MelroLix.ProtocolMessages.PhoneObjectMessageType.SMS)
+                if (pom != null && pom.PhoneObjectType == MelroLix.ProtocolMessages.PhoneObjectMessageType.SmsMessageInfo)
                 {
                     MelroLix.ProtocolMessages.IncomingMessages.SmsMessageInfo incomingMessageInfo = new MelroLix.ProtocolMessages.IncomingMessages.SmsMessageInfo(pom.Bytes);
                     MelroLix.PhoneObjects.SMSMessages.SMSMessage smsMessage = incomingMessageInfo.GetSMSMessage();
                     // Only incoming SMS raise a toast; sent messages are ignored.
-                    if (smsMessage.Type == MelroLix.PhoneObjects.SMSMessages.SmsType.Incoming)
+                    if (smsMessage.Type == MelroLix.PhoneObjects.SMSMessages.SmsType.Received)
                     {
                         this.mainWindow.ResortConversations();
 
