@@ -145,6 +145,19 @@ namespace Tests
             return manager.Devices.Single();
         }
 
+        /// <summary>
+        /// Synchronizes one contact, Dana at 0501234567 with the id 10 and no thumbnail.
+        /// </summary>
+        Device SyncOneContact(Phone phone)
+        {
+            phone.Send(PhoneMessages.SynchronizeStart(phone.Id, 1));
+            phone.Send(PhoneMessages.ContactInfo(phone.Id, 10, "Dana Levi", "Dana", "0501234567", null));
+            phone.Send(PhoneMessages.SynchronizeEnd(phone.Id));
+            Expect("sync start 1");
+            Expect("sync end");
+            return Only();
+        }
+
         [Fact]
         public void DiscoveryAcceptAndPasswordRequests()
         {
@@ -269,12 +282,7 @@ namespace Tests
         {
             using (Phone phone = Connect(3))
             {
-                Device device = Only();
-                phone.Send(PhoneMessages.SynchronizeStart(3, 1));
-                phone.Send(PhoneMessages.ContactInfo(3, 10, "Dana Levi", "Dana", "0501234567", null));
-                phone.Send(PhoneMessages.SynchronizeEnd(3));
-                Expect("sync start 1");
-                Expect("sync end");
+                Device device = SyncOneContact(phone);
                 Assert.Null(device.Contacts.Single().Thumbnail);
 
                 device.SendSms(device.GetDisplayNamesAddress("Dana"), "line one" + Environment.NewLine + "line two");
@@ -329,12 +337,7 @@ namespace Tests
         {
             using (Phone phone = Connect(3))
             {
-                Device device = Only();
-                phone.Send(PhoneMessages.SynchronizeStart(3, 1));
-                phone.Send(PhoneMessages.ContactInfo(3, 10, "Dana Levi", "Dana", "0501234567", null));
-                phone.Send(PhoneMessages.SynchronizeEnd(3));
-                Expect("sync start 1");
-                Expect("sync end");
+                Device device = SyncOneContact(phone);
 
                 phone.Send(PhoneMessages.IncomingCall(3, "+972501234567"));
                 Expect("call +972501234567");
