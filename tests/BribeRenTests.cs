@@ -17,7 +17,7 @@ namespace Tests
 
             // The declared length counts UTF-8 bytes, not characters, and the reader moves past it.
             byte[] declared = ByteConverter.GetDeclaredBigEndianUtf8StringBytes("שלום!");
-            Assert.Equal(new byte[] { 0, 0, 0, 9 }, ByteConverter.GetReversedBytes(ByteConverter.GetReversedBytes(declared, 0, 4), 0, 4));
+            Assert.Equal(new byte[] { 9, 0, 0, 0 }, ByteConverter.GetReversedBytes(declared, 0, 4));
             byte[] two = new byte[declared.Length * 2];
             declared.CopyTo(two, 0);
             declared.CopyTo(two, declared.Length);
@@ -25,7 +25,6 @@ namespace Tests
             Assert.Equal("שלום!", ByteConverter.GetDelcaredBigEndianUtf8String(two, ref offset));
             Assert.Equal(13, offset);
             Assert.Equal("שלום!", ByteConverter.GetDelcaredBigEndianUtf8String(two, offset));
-            Assert.Equal(13, offset);
         }
 
         [Fact]

@@ -21,7 +21,8 @@ namespace PhoneStandIn
         public static byte[] PeerRequest(string deviceName, int requestId)
         {
             List<byte> bytes = new List<byte> { (byte)MessageType.PeerRequest };
-            bytes.AddRange(ByteConverter.GetUtf8StringBytes(MelroLix.ProtocolMessages.IncomingMessages.PeerRequest.PEER_REQUEST_HEADER));
+            // The protocol's header text, as the phone writes it.
+            bytes.AddRange(ByteConverter.GetUtf8StringBytes("Lanvitro Studios SmsFromPC PeerRequest V1"));
             bytes.AddRange(ByteConverter.GetDeclaredBigEndianUtf8StringBytes(deviceName));
             bytes.AddRange(ByteConverter.GetBigEndianBytes(requestId));
             return bytes.ToArray();

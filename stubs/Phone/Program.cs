@@ -77,7 +77,13 @@ namespace PhoneStandIn
                 }
                 else if (parts[0] == "sms" && parts.Length == 3)
                 {
-                    Send(SmsPayload(Keep(new PhoneSms { IsReceived = true, Address = parts[1], Date = DateTime.UtcNow, PersonId = PersonId(parts[1]), Body = parts[2] })));
+                    PhoneSms sms = new PhoneSms
+                    {
+                        IsReceived = true, Address = parts[1], Date = DateTime.UtcNow,
+                        PersonId = PersonId(parts[1]), Body = parts[2]
+                    };
+                    Keep(sms);
+                    Send(SmsPayload(sms));
                 }
                 else
                 {
@@ -183,11 +189,18 @@ namespace PhoneStandIn
 
         static void ReadFrames()
         {
-            byte[] length;
-            byte[] payload;
-            while ((length = ReadExactly(4)) != null
-                && (payload = ReadExactly(ByteConverter.GetBigEndianInt32(length, 0))) != null)
+            while (true)
             {
+                byte[] length = ReadExactly(4);
+                if (length == null)
+                {
+                    break;
+                }
+                byte[] payload = ReadExactly(ByteConverter.GetBigEndianInt32(length, 0));
+                if (payload == null)
+                {
+                    break;
+                }
                 Answer(payload);
             }
             Console.WriteLine("The connection to the PC is closed.");
@@ -199,9 +212,15 @@ namespace PhoneStandIn
             byte[] bytes = new byte[count];
             try
             {
-                for (int read = 0, n; read < count; read += n)
+                int read = 0;
+                while (read < count)
                 {
-                    if ((n = stream.Read(bytes, read, count - read)) <= 0) return null;
+                    int n = stream.Read(bytes, read, count - read);
+                    if (n <= 0)
+                    {
+                        return null;
+                    }
+                    read += n;
                 }
             }
             catch (Exception)
@@ -237,13 +256,37 @@ namespace PhoneStandIn
                     offset += 4;
                     string address = ByteConverter.GetDelcaredBigEndianUtf8String(payload, ref offset);
                     string body = ByteConverter.GetDelcaredBigEndianUtf8String(payload, ref offset);
-                    Console.WriteLine("Sending SMS to " + address + ": " + body);
-                    Keep(new PhoneSms { Address = address, Date = DateTime.UtcNow, IsRead = true, PersonId = personId, Body = body });
-                    Send(PhoneMessages.SmsSentStatus(deviceId, true));
+                    // A phone cannot send to an address without a digit (such as a sender's name).
+                    bool sent = false;
+                    foreach (char ch in address)
+                    {
+                        if (char.IsDigit(ch))
+                        {
+                            sent = true;
+                        }
+                    }
+                    if (sent)
+                    {
+                        Console.WriteLine("Sending SMS to " + address + ": " + body);
+                        Keep(new PhoneSms { Address = address, Date = DateTime.UtcNow, IsRead = true, PersonId = personId, Body = body });
+                    }
+                    else
+                    {
+                        Console.WriteLine("Cannot send an SMS to " + address + ".");
+                    }
+                    Send(PhoneMessages.SmsSentStatus(deviceId, sent));
                     break;
                 case MessageType.ContactThumbnailRequest:
                     int contactId = ByteConverter.GetBigEndianInt32(payload, offset);
-                    PhoneContact contact = contacts.Find(c => c.Id == contactId);
+                    PhoneContact contact = null;
+                    foreach (PhoneContact c in contacts)
+                    {
+                        if (c.Id == contactId)
+                        {
+                            contact = c;
+                            break;
+                        }
+                    }
                     if (contact != null && contact.Image != null)
                     {
                         Send(PhoneMessages.ContactThumbnail(deviceId, contactId, contact.Image));
@@ -275,7 +318,10 @@ namespace PhoneStandIn
         {
             lock (messages)
             {
-                foreach (PhoneSms s in messages) sms.Id = Math.Max(sms.Id, s.Id + 1);
+                foreach (PhoneSms s in messages)
+                {
+                    sms.Id = Math.Max(sms.Id, s.Id + 1);
+                }
                 messages.Add(sms);
             }
             return sms;
@@ -283,8 +329,14 @@ namespace PhoneStandIn
 
         static int PersonId(string address)
         {
-            PhoneContact contact = contacts.Find(c => c.PhoneNumber == address);
-            return contact == null ? 0 : contact.Id;
+            foreach (PhoneContact c in contacts)
+            {
+                if (c.PhoneNumber == address)
+                {
+                    return c.Id;
+                }
+            }
+            return 0;
         }
 
         static byte[] SmsPayload(PhoneSms s)

@@ -1,5 +1,6 @@
-// Stand-in for the outside WPFToolkit.Extended library, written from its one caller
-// (Microsoft.Shell.NativeMethods.MessageHandler, which names the type only): the window messages.
+// Stand-in for the outside WPFToolkit.Extended library, written from its callers
+// (Microsoft.Shell.NativeMethods.MessageHandler names the type; ToastWindow.xaml.cs imports the
+// namespace and uses nothing from it): the window messages.
 namespace WPFToolKitExtended.Windows
 {
     public enum WM

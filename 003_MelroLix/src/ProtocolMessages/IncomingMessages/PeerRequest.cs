@@ -5,7 +5,7 @@ namespace MelroLix.ProtocolMessages.IncomingMessages
 {
     public class PeerRequest : ProtocolMessage
     {
-        public const string PEER_REQUEST_HEADER = "Lanvitro Studios SmsFromPC PeerRequest V1";
+        private const string PEER_REQUEST_HEADER = "Lanvitro Studios SmsFromPC PeerRequest V1";
 
         public string DeviceName
         {
