@@ -50,7 +50,9 @@ namespace Tests
         {
             manager.StopListening();
             manager.StopDiscovering();
-            foreach (Device device in manager.Devices.ToList()) device.Disconnect();
+            // A device whose phone has closed removes itself on its own thread meanwhile, so the
+            // copy can hold a null.
+            foreach (Device device in manager.Devices.ToList().Where(d => d != null)) device.Disconnect();
             File.Delete(authFile);
         }
 
