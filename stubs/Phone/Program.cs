@@ -314,7 +314,7 @@ namespace PhoneStandIn
         /// <summary>
         /// Keeps a sent or received SMS under the next free id, so a later sync holds it too.
         /// </summary>
-        static PhoneSms Keep(PhoneSms sms)
+        static void Keep(PhoneSms sms)
         {
             lock (messages)
             {
@@ -324,7 +324,6 @@ namespace PhoneStandIn
                 }
                 messages.Add(sms);
             }
-            return sms;
         }
 
         static int PersonId(string address)
