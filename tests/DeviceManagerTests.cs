@@ -197,6 +197,14 @@ namespace Tests
                 byte[] unknown = PhoneMessages.PasswordRequest(9);
                 phone.Send(unknown, unknown.Length, pc);
                 Assert.Throws<SocketException>(() => phone.Receive(ref from));
+
+                // Stopped, and started again once its thread has ended, discovery still answers.
+                manager.StopDiscovering();
+                phone.Send(unknown, unknown.Length, pc);
+                Thread.Sleep(500);
+                manager.StartDiscovering();
+                phone.Send(known, known.Length, pc);
+                Assert.Equal("secret3", ByteConverter.GetDelcaredBigEndianUtf8String(phone.Receive(ref from), 1));
             }
         }
 
@@ -276,6 +284,12 @@ namespace Tests
                 phone.Send(PhoneMessages.SmsMessageInfo(3, 1, true, "ping", "0501234567", 1000, false, 0));
                 Expect("new sms ping");
                 Assert.Equal("ping", Only().FindConversation("0501234567").LastMessage.Body);
+
+                // A sender's name, with no digit, stays the participant of its own conversation.
+                phone.Send(PhoneMessages.SmsMessageInfo(3, 2, true, "delivered", "PARCELS", 2000, false, 0));
+                Expect("new sms delivered");
+                Assert.Equal("delivered", Only().FindConversation("PARCELS").LastMessage.Body);
+                Assert.Equal(2, Only().Conversations.Count);
             }
         }
 
@@ -329,7 +343,7 @@ namespace Tests
                 Assert.Equal(new byte[] { (byte)MessageType.Ring }, phone.ReadFrame());
                 device.PromptPurchase();
                 Assert.Equal(new byte[] { (byte)MessageType.PromptPurchase }, phone.ReadFrame());
-                device.SendContactThumbnailRequest(new MelroLix.PhoneObjects.Contact(258, "Dana", "0501234567", null));
+                device.SendContactThumbnailRequest(new MelroLix.PhoneObjects.Contact(258, "Dana Levi", "Dana", "0501234567", null));
                 Assert.Equal(new byte[] { (byte)MessageType.ContactThumbnailRequest, 0, 0, 1, 2 }, phone.ReadFrame());
             }
         }

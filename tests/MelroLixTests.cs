@@ -30,8 +30,6 @@ namespace Tests
             string file = Path.GetTempFileName();
             File.Delete(file);
             var table = new DeviceAuthenticationTable(file);
-            table.Save();
-            Assert.False(File.Exists(file));
 
             table.AddAuthentication(new KeyValuePair<byte, string>(0, "zero"));
             table.AddAuthentication(new KeyValuePair<byte, string>(2, "two"));
@@ -45,6 +43,11 @@ namespace Tests
             Assert.Equal("zero", loaded[0]);
             Assert.Equal("two", loaded[2]);
             Assert.Equal(2, loaded.Count);
+
+            // With every entry removed, the file is emptied too.
+            loaded.Clear();
+            loaded.Save();
+            Assert.Empty(new DeviceAuthenticationTable(file));
             File.Delete(file);
         }
 

@@ -74,8 +74,9 @@ namespace MelroLix
                     NetworkStream notifyStream = tcpClient.GetStream();
                     notifyStream.Flush();
                     notifyStream.Close();
-                    tcpClient.Close();
                 }
+                // Closed even when a failed write has already dropped the connection.
+                tcpClient.Close();
             }
             catch (Exception)
             {

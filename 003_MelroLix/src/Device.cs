@@ -69,7 +69,8 @@ namespace MelroLix
         {
             // Queued before sending so the later SmsSentStatus reply can find it; -1 is the id
             // used for a message the phone has not yet assigned one.
-            sentMessages.Add(new SentMesssage(-1, address, content, DateTime.Now, 0));
+            // Locked, as the listen thread takes the queued sends off it.
+            lock (sentMessages) sentMessages.Add(new SentMesssage(-1, address, content, DateTime.Now, 0));
             string body = content;
             // Only the exact Environment.NewLine sequence is removed; a lone "\n" or "\r" in the
             // body passes through.
@@ -129,10 +130,10 @@ namespace MelroLix
                         // A status with no pending send is ignored and raises no event.
                         if (sentMessages.Count > 0)
                         {
-                            // Statuses are matched to the most recently queued send, not by id, so
-                            // several sends in flight before their statuses arrive may be paired
-                            // out of order.
-                            SentMesssage s = this.sentMessages[sentMessages.Count - 1];
+                            // Statuses carry no id; the phone answers the sends in the order they
+                            // came, so a status is matched to the oldest queued send.
+                            SentMesssage s;
+                            lock (sentMessages) s = this.sentMessages[0];
                             if (sentMsgStat.IsSuccessfullySent)
                             {
                                 // A successful send joins an existing conversation by address, or
@@ -157,7 +158,7 @@ namespace MelroLix
 
                             // The pending entry is dropped whether or not the send succeeded, so a
                             // failed text is never retried from here.
-                            sentMessages.Remove(s);
+                            lock (sentMessages) sentMessages.Remove(s);
                             sentMsgStat = null;
                         }
                         break;            

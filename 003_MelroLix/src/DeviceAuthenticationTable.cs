@@ -20,7 +20,12 @@ namespace MelroLix
         public KeyValuePair<byte, string> ObtainAuthentication()
         {
             var b = (byte)0;
-            while (ContainsKey(b)) b++;
+            while (ContainsKey(b))
+            {
+                // With all 256 ids taken the byte would wrap round to 0 and search for ever.
+                if (b == byte.MaxValue) throw new InvalidOperationException("No free device id is left.");
+                b++;
+            }
             
             return new KeyValuePair<byte, string>(b, Utilities.GeneratePassword());
         }
@@ -46,10 +51,6 @@ namespace MelroLix
 
         public void Save(string filePath)
         {
-            // An empty table is never written, so the last saved entries stay in the file.
-            if (Count == 0)
-                return;
-
             StreamWriter sw = new StreamWriter(filePath, false);
 
             foreach(var id in Keys)

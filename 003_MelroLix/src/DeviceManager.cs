@@ -261,12 +261,15 @@ namespace MelroLix
                 OnDeviceDisconnect(device);
             }
 
-            // if we still have them in our list
-            if (Devices.Contains(device))
+            // if we still have them in our list; locked, as accept threads go through it too
+            lock (Devices)
             {
-                // remove from our list
-                Devices.Remove(device);
-            }   
+                if (Devices.Contains(device))
+                {
+                    // remove from our list
+                    Devices.Remove(device);
+                }
+            }
         }
 
         /// <summary>
@@ -275,14 +278,15 @@ namespace MelroLix
         /// <param name="pMessage">The protocol message</param>
         public void DispatchMessage(IPEndPoint ipEndPoint, ProtocolMessage pMessage)
         {
-            // create a new udp client
-            UdpClient udpClient = new UdpClient();
+            // create a new udp client, closed even when sending fails
+            using (UdpClient udpClient = new UdpClient())
+            {
+                // send the message
+                udpClient.Send(pMessage.Bytes, pMessage.Bytes.Length, ipEndPoint);
 
-            // send the message
-            udpClient.Send(pMessage.Bytes, pMessage.Bytes.Length, ipEndPoint);
-
-            // close
-            udpClient.Close();
+                // close
+                udpClient.Close();
+            }
         }
 
         /// <summary>
@@ -322,6 +326,18 @@ namespace MelroLix
         /// </summary>
         public void StartDiscovering()
         {
+            lock (this)
+            {
+                // a discovering that has stopped closed its udp client, so open a new one
+                if (discoverUdpClient == null)
+                {
+                    discoverUdpClient = new UdpClient(discoverPort);
+                }
+
+                // set here, so a StopDiscovering that comes before the thread runs is kept
+                discovering = true;
+            }
+
             // start discovering
             Thread thread = new Thread(DiscoverThread);
             thread.IsBackground = true;
@@ -334,8 +350,6 @@ namespace MelroLix
         /// </summary>
         void DiscoverThread()
         {
-            discovering = true;
-
             // while still discovering
             while (discovering)
             {
@@ -353,11 +367,14 @@ namespace MelroLix
                         // parse the peer request
                         PeerRequest peerRequest = new PeerRequest(received);
 
-                        // raise our events
-                        OnDeviceDiscovered(
-                            new DiscoveredDevice(
-                                new IPEndPoint(
-                                    udpEndpoint.Address, discoverPort), peerRequest.DeviceName, peerRequest.RequestID));
+                        // raise our events, if anyone listens
+                        if (OnDeviceDiscovered != null)
+                        {
+                            OnDeviceDiscovered(
+                                new DiscoveredDevice(
+                                    new IPEndPoint(
+                                        udpEndpoint.Address, discoverPort), peerRequest.DeviceName, peerRequest.RequestID));
+                        }
 
                     }
                     else
@@ -386,14 +403,23 @@ namespace MelroLix
                 Thread.Sleep(100);
             }
 
-            if(discoverUdpClient != null)
+            lock (this)
             {
-                // close udp client
-                discoverUdpClient.Close();
-            }
+                // a StartDiscovering meanwhile has set discovering again and goes on with the
+                // udp client
+                if (!discovering)
+                {
+                    if(discoverUdpClient != null)
+                    {
+                        // close udp client
+                        discoverUdpClient.Close();
+                        discoverUdpClient = null;
+                    }
 
-            // indicate that discovering is done
-            discovering = false;
+                    // indicate that discovering is done
+                    discovering = false;
+                }
+            }
         }
 
         /// <summary>
@@ -520,8 +546,17 @@ namespace MelroLix
                 // set a buffer to read from the stream
                 byte[] buffer = new byte[client.ReceiveBufferSize];
 
-                // read from the stream
-                int bytesRead = stream.Read(buffer, 0, buffer.Length);
+                // read from the stream: the 4-byte length, then the rest of the frame, which
+                // may come in several segments
+                int bytesRead = 0;
+                int frameLength = 4;
+                while (bytesRead < frameLength)
+                {
+                    int read = stream.Read(buffer, bytesRead, frameLength - bytesRead);
+                    if (read <= 0) break;
+                    bytesRead += read;
+                    if (bytesRead == 4) frameLength += BribeRen.ByteConverter.GetBigEndianInt32(buffer, 0);
+                }
 
                 // if we read something, podsibly might be a peer request
                 if (bytesRead > 0)
@@ -531,9 +566,6 @@ namespace MelroLix
                     // if its a msg
                     if (pMessage.Type == ProtocolMessages.MessageType.PeerAccepted)
                     {
-                        // indicate the peer
-                        peered = true;
-
                         // tread it as a peer accepted message
                         PeerAccepted peerAccepted = new PeerAccepted(pMessage.Bytes);
 
@@ -541,13 +573,17 @@ namespace MelroLix
 
                         Device alreadyPeered = null;
 
-                        // find the synced device
-                        foreach (Device device in Devices)
+                        // find the synced device; locked, as other accept and device threads
+                        // change the list
+                        lock (Devices)
                         {
-                            if (device.ID == peerAccepted.DeviceID)
+                            foreach (Device device in Devices)
                             {
-                                alreadyPeered = device;
-                                break;
+                                if (device.ID == peerAccepted.DeviceID)
+                                {
+                                    alreadyPeered = device;
+                                    break;
+                                }
                             }
                         }
 
@@ -562,7 +598,11 @@ namespace MelroLix
                             client, peerAccepted.DeviceName, peerAccepted.DeviceID, peerAccepted.IsLite);
 
                         // add to list of devices
-                        Devices.Add(newPeer);
+                        lock (Devices) Devices.Add(newPeer);
+
+                        // indicate the peer, once it is in the list, so that a failure before
+                        // closes the connection
+                        peered = true;
 
                         // raise event
                         if (this.OnDevicePeered != null)

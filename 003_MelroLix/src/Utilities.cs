@@ -18,7 +18,9 @@ namespace MelroLix
 
         public static String GetPhoneNumberOnly(String number)
         {
-            if (number == null) return number;
+            // An address with no digit, such as a sender's name, is kept whole, so that it still
+            // names its conversation.
+            if (number == null || !Regex.IsMatch(number, "[0-9]")) return number;
             // Keeps only digits, '+' and '.', so "(555) 12-34" becomes "5551234".
             String res = Regex.Replace(number, "[^.0-9+]", "");
             return res;

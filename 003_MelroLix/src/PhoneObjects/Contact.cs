@@ -65,7 +65,7 @@ namespace MelroLix.PhoneObjects
             set { phoneNumber = value; OnPropertyChanged("PhoneNumber"); }
         }
 
-        public Contact(int id, string displayName, string phoneNumber, string email)
+        public Contact(int id, string name, string displayName, string phoneNumber, string email)
             : base(id)
         {
             this.Name = name;
@@ -74,7 +74,7 @@ namespace MelroLix.PhoneObjects
             this.Email = email;
         }
 
-        public Contact(int id, string displayName, string phoneNumber, string email, MemoryStream thumb)
+        public Contact(int id, string name, string displayName, string phoneNumber, string email, MemoryStream thumb)
             : base(id)
         {
             this.Name = name;

@@ -32,7 +32,7 @@ namespace MelroLix.ProtocolMessages.IncomingMessages
                 thumb = new MemoryStream(Bytes, start, imageLen);
             }
 
-            return new Contact(ID, displayName, phoneNumber, null, thumb) { Name = name };
+            return new Contact(ID, name, displayName, phoneNumber, null, thumb);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace MelroLix.ProtocolMessages.IncomingMessages
         {
             IncomingMessage message = new IncomingMessage(bytes);
             MessageType bMessageType = message.Type;
-            if (bytes.Length < PEER_REQUEST_HEADER.Length)
+            if (bytes.Length < offset + 1 + PEER_REQUEST_HEADER.Length)
                 return false;
             // The header text is read one byte after offset, past the type byte.
             string protocolVersion = ByteConverter.GetUtf8String(bytes, offset + 1, PEER_REQUEST_HEADER.Length);
