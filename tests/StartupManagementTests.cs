@@ -22,15 +22,17 @@ namespace Tests
             string name = "SMSFromPC_Test_" + hive;
             string path = Path.Combine(Path.GetTempPath(), "My Apps", "app.exe");
             bool user = hive == StartupManager.RegistryPath.CurrentUser;
-            if (user) StartupManager.CreateUserStartupApplication(name, path, "-tray -x");
-            else StartupManager.CreateComputerStartupApplication(name, path, "-tray -x");
+            // A switch with a slash and a folder path among the arguments.
+            string arguments = "-tray /log " + Path.GetTempPath();
+            if (user) StartupManager.CreateUserStartupApplication(name, path, arguments);
+            else StartupManager.CreateComputerStartupApplication(name, path, arguments);
 
             Assert.True(StartupManager.StartupApplicationExists(name, hive));
             var items = user ? StartupManager.GetUserStartupApplications() : StartupManager.GetComputerStartupApplications();
             var item = (StartupItem)items[name];
-            Assert.Equal("\"" + path + "\" -tray -x", item.FullPath);
+            Assert.Equal("\"" + path + "\" " + arguments, item.FullPath);
             Assert.Equal(path, item.Path);
-            Assert.Equal("-tray -x", item.GetArguments());
+            Assert.Equal(arguments, item.GetArguments());
             Assert.True(item.Exists);
 
             StartupManager.RemoveStartupApplication(name, hive);

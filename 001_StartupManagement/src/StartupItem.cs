@@ -42,8 +42,15 @@ namespace StartupManagement
         {
             get
             {
-                // Quotes are stripped first so a quoted path with trailing arguments splits
-                // cleanly; for "C:\A\b.exe" -x the result is C:\A\b.exe.
+                // A quoted path is all that stands within its quotes; for "C:\A\b.exe" /x -y the
+                // result is C:\A\b.exe.
+                int closingQuote = this.ClosingQuoteIndex();
+                if (closingQuote > 0)
+                {
+                    return this.FullPath.Substring(1, closingQuote - 1);
+                }
+
+                // An unquoted path is cut at the first space of its file name.
                 string sPath = Conversions.ToString(NewLateBinding.LateGet(startupKey.GetValue(itemName), null, "Replace", new object[]
                 {
                             '"',
@@ -85,8 +92,15 @@ namespace StartupManagement
 
         public string GetArguments()
         {
-            // Quotes become spaces, so for "C:\A\b.exe" -x -y the file part is b.exe  -x -y and
-            // the arguments come back trimmed as -x -y.
+            // The arguments of a quoted path are all that follows its closing quote, trimmed; for
+            // "C:\A\b.exe" /x C:\Logs they are /x C:\Logs.
+            int closingQuote = this.ClosingQuoteIndex();
+            if (closingQuote > 0)
+            {
+                return this.FullPath.Substring(closingQuote + 1).Trim();
+            }
+
+            // For an unquoted path they are what follows the first space of the file name.
             string baseFile = System.IO.Path.GetFileName(this.FullPath.Replace("\"", " "));
             string fName = System.IO.Path.GetFileName(baseFile);
             int indexOfSpace = fName.IndexOf(" ");
@@ -98,6 +112,15 @@ namespace StartupManagement
             }
 
             return string.Empty;
+        }
+
+        /// <summary>
+        /// The index of the quote that closes a quoted path, or -1 for a path that is not quoted.
+        /// </summary>
+        private int ClosingQuoteIndex()
+        {
+            string fullPath = this.FullPath;
+            return fullPath.StartsWith("\"") ? fullPath.IndexOf('"', 1) : -1;
         }
 
         public string RegistryPath

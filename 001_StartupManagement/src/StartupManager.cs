@@ -48,12 +48,14 @@ namespace StartupManagement
         {
             // The path is always quoted; arguments follow after one space only when they are not
             // null, giving "C:\A\b.exe" -x.
-            StartupManager.GetComputerStartupRegistryKey(true).SetValue(name, "\"" + path + "\"" + Interaction.IIf(Operators.CompareString(arguments, null, false) == 0, "", " " + arguments));
+            using (RegistryKey runKey = StartupManager.GetComputerStartupRegistryKey(true))
+                runKey.SetValue(name, "\"" + path + "\"" + Interaction.IIf(Operators.CompareString(arguments, null, false) == 0, "", " " + arguments));
         }
 
         public static void CreateUserStartupApplication(string name, string path, string arguments = null)
         {
-            StartupManager.GetUserStartupRegistryKey(true).SetValue(name, "\"" + path + "\"" + Interaction.IIf(Operators.CompareString(arguments, null, false) == 0, "", " " + arguments));
+            using (RegistryKey runKey = StartupManager.GetUserStartupRegistryKey(true))
+                runKey.SetValue(name, "\"" + path + "\"" + Interaction.IIf(Operators.CompareString(arguments, null, false) == 0, "", " " + arguments));
         }
 
         public static bool StartupApplicationExists(string name, StartupManager.RegistryPath path)
@@ -64,11 +66,13 @@ namespace StartupManagement
                 case StartupManager.RegistryPath.CurrentUser:
                     // Opened read-only because only the value is looked up; a missing value reads
                     // as null and gives false.
-                    result = !Conversions.ToBoolean(Operators.CompareObjectEqual(StartupManager.GetUserStartupRegistryKey(false).GetValue(name), null, false));
+                    using (RegistryKey runKey = StartupManager.GetUserStartupRegistryKey(false))
+                        result = !Conversions.ToBoolean(Operators.CompareObjectEqual(runKey.GetValue(name), null, false));
                     return result;
 
                 case StartupManager.RegistryPath.LocalMachine:
-                    result = !Conversions.ToBoolean(Operators.CompareObjectEqual(StartupManager.GetComputerStartupRegistryKey(false).GetValue(name), null, false));
+                    using (RegistryKey runKey = StartupManager.GetComputerStartupRegistryKey(false))
+                        result = !Conversions.ToBoolean(Operators.CompareObjectEqual(runKey.GetValue(name), null, false));
                     return result;
 
             }
@@ -83,11 +87,13 @@ namespace StartupManagement
             {
                 case StartupManager.RegistryPath.CurrentUser:
                     // Throws if no value by that name exists.
-                    StartupManager.GetUserStartupRegistryKey(true).DeleteValue(name);
+                    using (RegistryKey runKey = StartupManager.GetUserStartupRegistryKey(true))
+                        runKey.DeleteValue(name);
                     break;
 
                 case StartupManager.RegistryPath.LocalMachine:
-                    StartupManager.GetComputerStartupRegistryKey(true).DeleteValue(name);
+                    using (RegistryKey runKey = StartupManager.GetComputerStartupRegistryKey(true))
+                        runKey.DeleteValue(name);
                     break;
 
                 default:
