@@ -18,6 +18,8 @@ namespace SMSFromPC_Server
 		private Device.OnSmsSentStatus_Delegate smsSentStatusDelegate;
 		private Device.OnNewSmsArrived_Delegate smsArrivedDelegate;
 		private SynchronizationContext context;
+		private Device subscribedDevice;
+		private bool isSending;
 
 		public Conversation Conversation
 		{
@@ -70,8 +72,10 @@ namespace SMSFromPC_Server
 
 			smsSentStatusDelegate = new Device.OnSmsSentStatus_Delegate(SelectedDevice_OnSmsSentStatus);
 			smsArrivedDelegate = new Device.OnNewSmsArrived_Delegate(SelectedDevice_OnNewSmsArrived);
-			SelectedDevice.OnSmsSentStatus += smsSentStatusDelegate;
-			SelectedDevice.OnNewSmsArrived += smsArrivedDelegate;
+			// Kept, so the handlers leave this device even when another is selected meanwhile.
+			subscribedDevice = SelectedDevice;
+			subscribedDevice.OnSmsSentStatus += smsSentStatusDelegate;
+			subscribedDevice.OnNewSmsArrived += smsArrivedDelegate;
 
 
 			//Refresh conversation
@@ -108,13 +112,13 @@ namespace SMSFromPC_Server
 		/// </summary>
 		private void Window_Unloaded(object sender, RoutedEventArgs e)
 		{
-			if (SelectedDevice != null)
+			if (subscribedDevice != null)
 			{
 				if (smsSentStatusDelegate != null)
-					SelectedDevice.OnSmsSentStatus -= smsSentStatusDelegate;
+					subscribedDevice.OnSmsSentStatus -= smsSentStatusDelegate;
 
 				if (smsArrivedDelegate != null)
-					SelectedDevice.OnNewSmsArrived -= smsArrivedDelegate;
+					subscribedDevice.OnNewSmsArrived -= smsArrivedDelegate;
 			}
 		}
 		#endregion
@@ -132,6 +136,10 @@ namespace SMSFromPC_Server
 		}
 		private void OnSmsSentStatus(object isSuccessfullySent)
 		{
+			// A status that answers another window's send is not this window's.
+			if (!isSending)
+				return;
+			isSending = false;
 			if ((bool)isSuccessfullySent)
 			{
 				ProgressBlocker.Hide();
@@ -165,6 +173,7 @@ namespace SMSFromPC_Server
 		/// </summary>
 		private void SendMessage()
 		{
+			isSending = true;
 			SelectedDevice.SendSms(this.Conversation.Participant, this.MessageBodyTextBox.Text);
             ProgressBlocker.ProgressText = ConversationWindow_Res.ProgressBlocker_SendingMessage;
 			ProgressBlocker.Show();

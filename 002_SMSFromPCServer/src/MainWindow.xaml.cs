@@ -324,8 +324,8 @@ namespace SMSFromPC_Server {
             if (AppInstance.SelectedDevice == null) ShowAllProgressBlocker(MainWindow_Res.ProgressBlocker_NoPhonePeered);
             else {
                 HideAllProgressBlocker();
-                // A handler is added on each change to a non-null device; it is never removed
-                // here, so a device selected twice gets a second subscription.
+                // Removed first, so a device selected again keeps a single subscription.
+                SelectedDevice.Contacts.CollectionChanged -= new NotifyCollectionChangedEventHandler(Contacts_CollectionChanged);
                 SelectedDevice.Contacts.CollectionChanged += new NotifyCollectionChangedEventHandler(Contacts_CollectionChanged);
             }
         }

@@ -13,6 +13,7 @@ namespace SMSFromPC_Server
         private Device.OnSmsSentStatus_Delegate smsSentStatusDelegate;
         private SynchronizationContext context;
         private bool isSending;
+        private Device subscribedDevice;
 
         private Device SelectedDevice
         {
@@ -30,7 +31,9 @@ namespace SMSFromPC_Server
             RecipientTextBox.Text = address;
 
             smsSentStatusDelegate = new Device.OnSmsSentStatus_Delegate(SelectedDevice_OnSmsSentStatus);
-            SelectedDevice.OnSmsSentStatus += smsSentStatusDelegate;
+            // Kept, so the handler leaves this device even when another is selected meanwhile.
+            subscribedDevice = SelectedDevice;
+            subscribedDevice.OnSmsSentStatus += smsSentStatusDelegate;
         }
 
         private void Send_Button_Click(object sender, RoutedEventArgs e)
@@ -75,8 +78,8 @@ namespace SMSFromPC_Server
         /// </summary>
         private void Window_Unloaded(object sender, RoutedEventArgs e)
         {
-            if (SelectedDevice != null)
-                SelectedDevice.OnSmsSentStatus -= smsSentStatusDelegate;
+            if (subscribedDevice != null)
+                subscribedDevice.OnSmsSentStatus -= smsSentStatusDelegate;
         }
     }
 }

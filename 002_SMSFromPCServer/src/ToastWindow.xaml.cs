@@ -179,6 +179,8 @@ namespace SMSFromPC_Server
             Thread closeDurationThread = new Thread(
               new ParameterizedThreadStart(CloseDurationThread));
 
+            // A background thread, so a toast still counting down does not keep the app running.
+            closeDurationThread.IsBackground = true;
             closeDurationThread.Start(showDuration);
         }
 
@@ -287,13 +289,18 @@ namespace SMSFromPC_Server
         
         /// <summary>
         /// Runs on a worker thread, which sleeps again for the full duration while the pointer is
-        /// over the toast.
+        /// over the toast, and ends once the toast has closed.
         /// </summary>
         private void CloseDurationThread(object duration)
         {
             int d = (int)duration;
 
             Thread.Sleep(d);
+            // Closed meanwhile (a button), maybe with the pointer still over it: nothing to close.
+            if (allowClosing)
+            {
+                return;
+            }
             if (isMouseOver)
             {
                 CloseDurationThread(duration);
