@@ -30,8 +30,9 @@ namespace Tests
         [Fact]
         public void JavaMillisecondsCountFromTheAdaptersBaseDate()
         {
-            // The sum goes through a double, so it is exact to well under a millisecond.
-            Assert.Equal(new DateTime(1970, 1, 1, 2, 0, 1, 500), JavaTypeAdapter.GetDateTime(1500), TimeSpan.FromMilliseconds(1));
+            // The Unix epoch, midnight UTC, given in local time; the sum goes through a double, so
+            // it is exact to well under a millisecond.
+            Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 1, 500), JavaTypeAdapter.GetDateTime(1500).ToUniversalTime(), TimeSpan.FromMilliseconds(1));
         }
 
         private class Subscriber : DispatcherObject

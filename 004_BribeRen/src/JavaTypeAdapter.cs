@@ -10,10 +10,10 @@ namespace BribeRen
         /// </summary>
         public static DateTime GetDateTime(long javaMilliseconds)
         {
-            // Java Epoch is January 1st 1970
-            DateTime javaBaseDate = new DateTime(1970, 1, 1, 2, 0, 0);
-            // Add milliseconds to base time 
-            return new DateTime((long)(javaBaseDate.Ticks + javaMilliseconds / 0.0001));
+            // Java Epoch is January 1st 1970, midnight UTC
+            DateTime javaBaseDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            // Add milliseconds to base time, and give the instant in local time, as DateTime.Now
+            return new DateTime((long)(javaBaseDate.Ticks + javaMilliseconds / 0.0001), DateTimeKind.Utc).ToLocalTime();
         }
     }
 }
