@@ -269,9 +269,9 @@ namespace MelroLix
             this.OnIncomingMessage += new OnIncomingMessage_Delegate(BasicDevice_OnIncomingMessage);
             this.OnDeviceDisconnect += new OnDeviceDisconnect_Delegate(BasicDevice_OnDeviceDisconnect);
 
-            tcpClient.SendBufferSize = 10000;
-            tcpClient.ReceiveBufferSize = 10000;
-            tcpClient.NoDelay = false;
+            tcpClient.SendBufferSize = Settings.SendBufferSize;
+            tcpClient.ReceiveBufferSize = Settings.ReceiveBufferSize;
+            tcpClient.NoDelay = Settings.NoDelay;
 
             System.Threading.Thread listenThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.ListenThread));
             listenThread.IsBackground = true;
@@ -360,7 +360,6 @@ namespace MelroLix
                     }
                 }
             }
-            nStream = null;
             return receivedBytes.ToArray();
         }
 

@@ -71,18 +71,15 @@ namespace MelroLix
             // used for a message the phone has not yet assigned one.
             // Locked, as the listen thread takes the queued sends off it.
             lock (sentMessages) sentMessages.Add(new SentMesssage(-1, address, content, DateTime.Now, 0));
-            string body = content;
             // Only the exact Environment.NewLine sequence is removed; a lone "\n" or "\r" in the
             // body passes through.
-            body = body.Replace(Environment.NewLine, "");
+            string body = content.Replace(Environment.NewLine, "");
 
             int personId = 0;
             Contact c = FindContactByAddress(address);
             // Zero is sent when the address matches no contact.
             if (c != null)
-                personId = FindContactByAddress(address).ID;
-
-            c = null;
+                personId = c.ID;
 
             SendMessage(new SendSms(address, body, personId));
         }
@@ -108,7 +105,7 @@ namespace MelroLix
                         // A new sync replaces all local state, so contacts and conversations from
                         // the previous sync are discarded before objects stream in.
                         this.Conversations.Clear();
-                        this.Contacts.Clear(); ;
+                        this.Contacts.Clear();
                         this.isSynchronizing = true;
                         this.OnPropertyChanged("IsSynchronizing");
                         if (OnSynchronizeStart != null)
@@ -159,7 +156,6 @@ namespace MelroLix
                             // The pending entry is dropped whether or not the send succeeded, so a
                             // failed text is never retried from here.
                             lock (sentMessages) sentMessages.Remove(s);
-                            sentMsgStat = null;
                         }
                         break;            
                     case MessageType.IncomingCall:
@@ -210,8 +206,6 @@ namespace MelroLix
                                 // event; only those outside a sync are reported as new.
                                 if (!this.IsSynchronizing && this.OnNewSmsArrived != null) this.OnNewSmsArrived(this, s);
 
-                                s = null;
-                                smsMessage = null; 
                                 break;
                             case PhoneObjectMessageType.ContactInfo:
                                 ContactInfo contactInfo = new ContactInfo(phoneObject.Bytes);
@@ -230,8 +224,6 @@ namespace MelroLix
                                 {
                                     this.Contacts.Add(contact);
                                 }
-                                alreadyExists = null;
-                                contact = null;
 
                                 break;
                         }

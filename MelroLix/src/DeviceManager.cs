@@ -222,13 +222,11 @@ namespace MelroLix
         private void device_OnIncomingMessage(BasicDevice sender, 
             MelroLix.ProtocolMessages.IncomingMessages.IncomingMessage incomingMessage)
         {
-            Device device = (Device)sender;
-
             // if anyone listens to the event
             if (OnDeviceMessageArrived != null)
             {
                 // raise the event from the manager
-                OnDeviceMessageArrived(device, incomingMessage);
+                OnDeviceMessageArrived(sender, incomingMessage);
             }
         }
 
@@ -237,13 +235,11 @@ namespace MelroLix
         /// </summary>
         private void device_OnDeviceUnpeer(BasicDevice sender)
         {
-            Device device = (Device)sender;
-
             // if anyone listens to the event
             if (OnDeviceUnPeered != null)
             {
                 // raise our event
-                OnDeviceUnPeered(device);
+                OnDeviceUnPeered(sender);
             }
         }
 
@@ -415,9 +411,6 @@ namespace MelroLix
                         discoverUdpClient.Close();
                         discoverUdpClient = null;
                     }
-
-                    // indicate that discovering is done
-                    discovering = false;
                 }
             }
         }

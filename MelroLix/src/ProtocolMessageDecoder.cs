@@ -31,8 +31,6 @@ namespace MelroLix
 
                     if (OnProtocolMessageDecoded != null)
                         OnProtocolMessageDecoded(decoded);
-
-                    decoded = null;
                 } while (head < length);
             }
             catch (Exception)

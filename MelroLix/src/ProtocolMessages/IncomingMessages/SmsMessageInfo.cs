@@ -13,7 +13,7 @@ namespace MelroLix.ProtocolMessages.IncomingMessages
         /// <returns></returns>
         public SMSMessage GetSMSMessage()
         {
-            SMSMessage srfMesssage = null;
+            SMSMessage smsMessage = null;
 
             // get the type
             bool isReceived = Bytes[MessageContentStartOffset] == 1;
@@ -45,17 +45,17 @@ namespace MelroLix.ProtocolMessages.IncomingMessages
             if (!isReceived)
             {
                 // add content to the message
-                srfMesssage =
+                smsMessage =
                     new SentMesssage(ID, address, body, date, personId);
             }
             else
             {
                 // add content to the message
-                srfMesssage =
+                smsMessage =
                     new ReceivedMessage(ID, address, body, date, isRead, personId);
             }
 
-            return srfMesssage;
+            return smsMessage;
         }
 
         /// <summary>

@@ -13,7 +13,6 @@ namespace MelroLix.ProtocolMessages.OutgoingMessages
             bytes.AddRange(Bytes);
             bytes.AddRange(ByteConverter.GetDeclaredBigEndianUtf8StringBytes(address));
             Bytes = bytes.ToArray();
-            bytes = null;
         }
     }
 }
