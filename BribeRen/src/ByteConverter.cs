@@ -75,8 +75,7 @@ namespace BribeRen
         /// </summary>
         public static string GetDelcaredBigEndianUtf8String(byte[] bytes, int offset)
         {
-            int _offset = offset;
-            return GetDelcaredBigEndianUtf8String(bytes, ref _offset);
+            return GetDelcaredBigEndianUtf8String(bytes, ref offset);
         }
 
         public static byte[] GetUtf8StringBytes(string str)
