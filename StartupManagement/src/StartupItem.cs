@@ -51,11 +51,7 @@ namespace StartupManagement
                 }
 
                 // An unquoted path is cut at the first space of its file name.
-                string sPath = Conversions.ToString(NewLateBinding.LateGet(startupKey.GetValue(itemName), null, "Replace", new object[]
-                {
-                            '"',
-                            ""
-                }, null, null, null));
+                string sPath = this.FullPath.Replace("\"", "");
                 string fName = System.IO.Path.GetFileName(sPath);
                 // Only the file-name part is searched for a space, so spaces inside directory
                 // names are kept.

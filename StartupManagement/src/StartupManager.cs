@@ -46,16 +46,16 @@ namespace StartupManagement
 
         public static void CreateComputerStartupApplication(string name, string path, string arguments = null)
         {
-            // The path is always quoted; arguments follow after one space only when they are not
-            // null, giving "C:\A\b.exe" -x.
+            // The path is always quoted; arguments follow after one space only when they are
+            // neither null nor empty, giving "C:\A\b.exe" -x.
             using (RegistryKey runKey = StartupManager.GetComputerStartupRegistryKey(true))
-                runKey.SetValue(name, "\"" + path + "\"" + Interaction.IIf(Operators.CompareString(arguments, null, false) == 0, "", " " + arguments));
+                runKey.SetValue(name, "\"" + path + "\"" + (string.IsNullOrEmpty(arguments) ? "" : " " + arguments));
         }
 
         public static void CreateUserStartupApplication(string name, string path, string arguments = null)
         {
             using (RegistryKey runKey = StartupManager.GetUserStartupRegistryKey(true))
-                runKey.SetValue(name, "\"" + path + "\"" + Interaction.IIf(Operators.CompareString(arguments, null, false) == 0, "", " " + arguments));
+                runKey.SetValue(name, "\"" + path + "\"" + (string.IsNullOrEmpty(arguments) ? "" : " " + arguments));
         }
 
         public static bool StartupApplicationExists(string name, StartupManager.RegistryPath path)
