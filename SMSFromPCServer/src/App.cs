@@ -41,11 +41,9 @@ namespace SMSFromPC_Server
 
         public void SetSettingsLanguage()
         {
-            Properties.Settings settings = SMSFromPC_Server.Properties.Settings.Default;
             // An empty setting keeps the culture taken from the thread culture in AppStartup.
-            if (settings.Language.Length > 0)
-                SetLanguage(settings.Language);
-            settings = null;
+            if (ApplicationSettings.Language.Length > 0)
+                SetLanguage(ApplicationSettings.Language);
         }
 
         public void SetLanguage(string language)
@@ -248,10 +246,8 @@ namespace SMSFromPC_Server
 
 		public void LoadSettings()
 		{
-			Properties.Settings settings = SMSFromPC_Server.Properties.Settings.Default;
-			MelroLix.Settings.MinimumDigits = settings.MinDigits;
+			MelroLix.Settings.MinimumDigits = ApplicationSettings.MinDigits;
             SetSettingsLanguage();
-			settings = null;
 		}
 		#endregion Settings
 
@@ -293,7 +289,6 @@ namespace SMSFromPC_Server
                         MessageBox.Show(App_Res.CheckUpdates_Latest_Content, App_Res.CheckUpdates_Latest_Title, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
                 }
-                uc = null;
             }
             catch (Exception)
             {
@@ -461,7 +456,6 @@ namespace SMSFromPC_Server
 
             incomingCallToast.WaitForUserInput = false;
             incomingCallToast.Show(ApplicationSettings.ToastDuration);
-            contact = null;
         }
 		#endregion DeviceManager_DeviceIncomingCall
 
@@ -530,7 +524,6 @@ namespace SMSFromPC_Server
                 pb.Maximum = totalCount;
 
             this.mainWindow.ShowAllProgressBlocker(App_Res.MainWindow_ProgressBlocker_Synchronize);
-            dev = null;
         }
 		#endregion DeviceManager_DeviceSynchronizeStart
 
@@ -582,8 +575,6 @@ namespace SMSFromPC_Server
             disconnectedToast.Show(ApplicationSettings.ToastDuration);
 
             mainWindow.StatusProgressBar.Visibility = System.Windows.Visibility.Hidden;
-            device = null;
-
         }
 		#endregion DeviceManager_DeviceDisconnected
 
@@ -639,7 +630,6 @@ namespace SMSFromPC_Server
                             App_Res.Toast_NewSms_Content.Replace("{0}", addressTitle),
                             img,
                             ToastWindow.ToastWindowStyle.OpenClose);
-                        contact = null;
 
                         newSmsToast.Ok_Button.Click += new RoutedEventHandler(SmsArrivedToast_Ok_Button_Click);
                         newSmsToast.Ok_Button.Tag = smsMessage;
@@ -821,10 +811,6 @@ namespace SMSFromPC_Server
         /// </summary>
         public bool SignalExternalCommandLineArgs(IList<string> args)
         {
-            foreach (string arg in args)
-            {
-
-            }
             BringMainWindow();
             return true;
         }

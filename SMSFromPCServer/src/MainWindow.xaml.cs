@@ -109,7 +109,7 @@ namespace SMSFromPC_Server {
                 // A conversation already open for this participant is brought forward instead of
                 // opening a second window for it.
                 if (openConversationWindow != null) WindowManager.CurrentWindow = new WindowInteropHelper(openConversationWindow).Handle;
-                else OpenConversationWindow((MelroLix.Conversation)ConversationsListBox.SelectedItem);
+                else OpenConversationWindow(selectedConversation);
 
             }
 
