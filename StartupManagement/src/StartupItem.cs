@@ -97,8 +97,7 @@ namespace StartupManagement
             }
 
             // For an unquoted path they are what follows the first space of the file name.
-            string baseFile = System.IO.Path.GetFileName(this.FullPath.Replace("\"", " "));
-            string fName = System.IO.Path.GetFileName(baseFile);
+            string fName = System.IO.Path.GetFileName(this.FullPath.Replace("\"", " "));
             int indexOfSpace = fName.IndexOf(" ");
             bool hasArguments = indexOfSpace > -1;
 

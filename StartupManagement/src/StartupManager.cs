@@ -60,25 +60,21 @@ namespace StartupManagement
 
         public static bool StartupApplicationExists(string name, StartupManager.RegistryPath path)
         {
-            bool result;
             switch (path)
             {
                 case StartupManager.RegistryPath.CurrentUser:
                     // Opened read-only because only the value is looked up; a missing value reads
                     // as null and gives false.
                     using (RegistryKey runKey = StartupManager.GetUserStartupRegistryKey(false))
-                        result = !Conversions.ToBoolean(Operators.CompareObjectEqual(runKey.GetValue(name), null, false));
-                    return result;
+                        return !Conversions.ToBoolean(Operators.CompareObjectEqual(runKey.GetValue(name), null, false));
 
                 case StartupManager.RegistryPath.LocalMachine:
                     using (RegistryKey runKey = StartupManager.GetComputerStartupRegistryKey(false))
-                        result = !Conversions.ToBoolean(Operators.CompareObjectEqual(runKey.GetValue(name), null, false));
-                    return result;
+                        return !Conversions.ToBoolean(Operators.CompareObjectEqual(runKey.GetValue(name), null, false));
 
             }
             // Only reached for a value outside the enum.
-            result = false;
-            return result;
+            return false;
         }
 
         public static void RemoveStartupApplication(string name, StartupManager.RegistryPath path)
