@@ -7,7 +7,7 @@ using WindowManagement;
 namespace SMSFromPC_Server
 {
     /// <summary>
-    /// Interaction logic for SettingsWindow.xaml
+    /// Interaction logic for SettingsDialogWindow.xaml
     /// </summary>
     public partial class SettingsDialogWindow : Window
     {

@@ -1,5 +1,5 @@
 // Stand-in for the outside WPFToolkit.Extended library, written from its callers
-// (SettingsWindow.xaml, MainWindow): a box in which the user types a whole number.
+// (SettingsDialogWindow.xaml, MainWindow): a box in which the user types a whole number.
 using System.Windows.Controls;
 
 namespace Microsoft.Windows.Controls
